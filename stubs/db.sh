@@ -9,7 +9,7 @@ PGPASSWORD=${PGPASSWORD:-kapps}
 BD=${1:-kapps}
 command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
 pg_lsclusters -h | grep -q online || pg_ctlcluster 15 main start
-psql_postgres() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtAc \"$1\""; }
+psql_postgres() { su postgres -c "psql -U postgres -v ON_ERROR_STOP=1 -qtAc \"$1\""; }
 [ "$(psql_postgres "SELECT 1 FROM pg_roles WHERE rolname = '$PGUSER'")" = 1 ] || psql_postgres "CREATE ROLE $PGUSER LOGIN PASSWORD '$PGPASSWORD'"
 [ "$(psql_postgres "SELECT 1 FROM pg_database WHERE datname = '$BD'")" = 1 ] || psql_postgres "CREATE DATABASE $BD OWNER $PGUSER"
 if [ "$2" = "--load" ]; then
