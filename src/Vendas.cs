@@ -354,7 +354,7 @@ namespace Sendys
                             dblAcumulado = dblQty;
                             dblAcumulado2 = dblQty2;
                         }
-                        PrevValidade = cConversions.sysMSSDateTimeFormated(PrevValidade + "000000", 3);
+                        PrevValidade = cConversions.sysMSSDateTimeFormated(dttable.Rows[Linha - 1]["Validade"].ToString() + "000000", 3);
 
                         if (dttable.Rows[Linha - 1]["QtyUM"].ToString() == dttable.Rows[Linha - 1]["Qty2UM"].ToString())
                         {
@@ -697,7 +697,7 @@ namespace Sendys
                             dblAcumulado = dblQty;
                             dblAcumulado2 = dblQty2;
                         }
-                        PrevValidade = cConversions.sysMSSDateTimeFormated(PrevValidade + "000000", 3);
+                        PrevValidade = cConversions.sysMSSDateTimeFormated(dttable.Rows[Linha - 1]["Validade"].ToString() + "000000", 3);
 
                         if (dttable.Rows[Linha - 1]["QtyUM"].ToString() == dttable.Rows[Linha - 1]["Qty2UM"].ToString())
                             sXML = pLinhasVendas(sXML, LinhasDel.ToString(), dttable.Rows[Linha - 1]["Ref"].ToString(), dttable.Rows[Linha - 1]["Warehouse"].ToString(), dttable.Rows[Linha - 1]["Lot"].ToString(), dblAcumulado.ToString().Replace(",", "."), dttable.Rows[Linha - 1]["Description"].ToString(), dttable.Rows[Linha - 1]["QtyUM"].ToString(), dr["StampBO"].ToString(), dr["StampBi"].ToString(), PrevValidade, sFornecedor, "F", out sMsg);

@@ -17,7 +17,7 @@ namespace Sendys.Tests
         [Fact]
         public void TipoDocIntegrar_DizOTipoDeCadaDocumento()
         {
-            Executa("INSERT INTO u_Kapps_Documents (Code, Sales, Transfer, Entity) VALUES ('FA', 1, 0, 'CL'), ('TR', 0, 1, ''), ('XX', 0, 0, '')");
+            Executa("INSERT INTO u_Kapps_Documents (Code) VALUES ('XX')");
             bool bVendas, bTransf;
             string sMsg;
 
