@@ -100,10 +100,11 @@ namespace SendysGC
                 if (lProblemas.Count == 0)
                 {
                     int iNumDoc;
+                    string sChave = sOperacao + "|" + sTipo + "|" + sSeccao;
                     lock (Numeradores)
                     {
-                        Numeradores.TryGetValue(sOperacao + "|" + sTipo + "|" + sSeccao, out iNumDoc);
-                        Numeradores[sOperacao + "|" + sTipo + "|" + sSeccao] = ++iNumDoc;
+                        Numeradores.TryGetValue(sChave, out iNumDoc);
+                        Numeradores[sChave] = ++iNumDoc;
                     }
                     Console.WriteLine("n.º " + iNumDoc);
                     sResultado = "<Success>true</Success><CodDocTipo>" + SecurityElement.Escape(sTipo) + "</CodDocTipo><CodSeccao>" + SecurityElement.Escape(sSeccao) + "</CodSeccao><NumDoc>" + iNumDoc + "</NumDoc>";
