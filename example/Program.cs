@@ -44,7 +44,7 @@ namespace Exemplo
 
         public static bool pIntegraDocumento(out string sDocGerado, out string sMsg)
         {
-            string sCFType, sStamp = cAppUtils.sInternalStamp.Replace("'", "''");
+            string sCFType, sFiltro = cAppUtils.sDocTipo.ToUpper() == "DCO" ? "StampBo IN (" + cAppUtils.sInternalStamp + ")" : "InternalStampDoc = '" + cAppUtils.sInternalStamp.Replace("'", "''") + "'";
             bool bVendas, bEncomendas, bCompras, bInternos, bStock, bTransf, bOk;
             sDocGerado = "";
 
@@ -52,7 +52,7 @@ namespace Exemplo
             if (sMsg != "")
                 return false;
 
-            DataTable dttable = cDatabase.ERP_RunQryWithResult("SELECT * FROM u_KApps_DossierLin WHERE InternalStampDoc = '" + sStamp + "' AND Status = 'A' ORDER BY StampBo, StampBi, Ref, Lot, Warehouse, StampLin", out sMsg);
+            DataTable dttable = cDatabase.ERP_RunQryWithResult("SELECT * FROM u_KApps_DossierLin WHERE " + sFiltro + " AND Status = 'A' ORDER BY StampBo, StampBi, Ref, Lot, Warehouse, StampLin", out sMsg);
             if (sMsg != "")
                 return false;
 
@@ -76,7 +76,7 @@ namespace Exemplo
             }
             if (bOk)
             {
-                DataTable dtDoc = cDatabase.ERP_RunQryWithResult("SELECT StampDocGer FROM u_KApps_DossierLin WHERE InternalStampDoc = '" + sStamp + "' LIMIT 1", out sMsg);
+                DataTable dtDoc = cDatabase.ERP_RunQryWithResult("SELECT StampDocGer FROM u_KApps_DossierLin WHERE " + sFiltro + " LIMIT 1", out sMsg);
                 if (dtDoc.Rows.Count > 0)
                     sDocGerado = dtDoc.Rows[0][0].ToString();
             }

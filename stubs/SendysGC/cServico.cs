@@ -90,7 +90,7 @@ namespace SendysGC
                         lProblemas.Add("Linha " + iLinhas + ": sem CodProd.");
                     if (!double.TryParse(Valor(linha, "Quantidade"), NumberStyles.Float, CultureInfo.InvariantCulture, out dblQuantidade) || dblQuantidade <= 0)
                         lProblemas.Add("Linha " + iLinhas + ": a Quantidade tem de ser superior a 0.");
-                    sbLinhas.AppendLine("  " + Valor(linha, "CodProd") + " | arm. " + Valor(linha, "CodArm") + " | lote " + Valor(linha, "CodLote") + " | qtd. " + Valor(linha, "Quantidade") + " | preço " + Valor(linha, "Preco") + " | validade " + Valor(linha, "DataValidade"));
+                    sbLinhas.AppendLine("  " + Valor(linha, "CodProd") + " | arm. " + Valor(linha, "CodArm") + " | lote " + Valor(linha, "CodLote") + " | qtd. " + Valor(linha, "Quantidade") + " | preço " + Valor(linha, "Preco") + " | validade " + Valor(linha, "DataValidade") + (linha["DocOrigem", sNs] != null ? " | DocOrigem" : ""));
                 }
                 if (iLinhas == 0)
                     lProblemas.Add("Documento sem linhas.");

@@ -97,19 +97,17 @@ namespace Sendys.Tests
         }
 
         [Fact]
-        public void DocVendasDCO_AtualizaPorStampBo()
+        public void DocVendasDCO_JuntaOsDocumentosDeOrigemPorStampBo()
         {
-            Linha("D7", "BI1", "A1", "L1", "", "A1", "", 2);
-            Linha("D7", "BI2", "B2", "L1", "", "A1", "", 1);
+            Linha("G1", "BI1", "A1", "L1", "", "A1", "", 2);
+            Linha("G2", "BI2", "B2", "L1", "", "A1", "", 1);
             cAppUtils.sDocTipo = "DCO";
-            cAppUtils.sTipoDoc = "FA";
-            cAppUtils.sInternalStamp = "'BOD7'";
-            string sMsg;
+            string sDocGerado, sMsg;
 
-            Assert.True(Sendys.pDocVendas(Consulta("SELECT * FROM u_KApps_DossierLin WHERE StampBo IN ('BOD7') ORDER BY StampLin"), "", "", out sMsg), sMsg);
+            Assert.True(Integra("FA", "'BOG1','BOG2'", out sDocGerado, out sMsg), sMsg);
 
-            Assert.NotNull(LinhasEnviadas()[1]["DocOrigem"]);
-            Assert.Matches(@"^(FS FA 1/\d+);\1$", Estado("D7"));
+            Assert.All(LinhasEnviadas(), l => Assert.NotNull(l["DocOrigem"]));
+            Assert.Equal("S " + sDocGerado, Assert.Single(Consulta("SELECT DISTINCT Integrada || ' ' || StampDocGer FROM u_KApps_DossierLin").Select())[0]);
         }
     }
 }
