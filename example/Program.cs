@@ -76,7 +76,7 @@ namespace Exemplo
             }
             if (bOk)
             {
-                DataTable dtDoc = cDatabase.ERP_RunQryWithResult("SELECT StampDocGer FROM u_KApps_DossierLin WHERE " + sFiltro + " LIMIT 1", out sMsg);
+                DataTable dtDoc = cDatabase.ERP_RunQryWithResult("SELECT StampDocGer FROM u_KApps_DossierLin WHERE " + sFiltro + " AND StampLin = '" + dttable.Rows[dttable.Rows.Count - 1]["StampLin"].ToString().Replace("'", "''") + "'", out sMsg);
                 if (dtDoc.Rows.Count > 0)
                     sDocGerado = dtDoc.Rows[0][0].ToString();
             }

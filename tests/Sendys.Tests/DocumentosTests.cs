@@ -108,6 +108,11 @@ namespace Sendys.Tests
 
             Assert.All(LinhasEnviadas(), l => Assert.NotNull(l["DocOrigem"]));
             Assert.Equal("S " + sDocGerado, Assert.Single(Consulta("SELECT DISTINCT Integrada || ' ' || StampDocGer FROM u_KApps_DossierLin").Select())[0]);
+
+            string sPrimeiro = sDocGerado;
+            Linha("G3", "BI3", "C3", "L1", "", "A1", "", 1);
+            Assert.True(Integra("FA", "'BOG1','BOG3'", out sDocGerado, out sMsg), sMsg);
+            Assert.Equal("FA 1/" + (int.Parse(sPrimeiro.Substring(5)) + 1), sDocGerado);
         }
     }
 }
