@@ -261,7 +261,8 @@ namespace Sendys
                             if (dttable.Rows[Linha]["StampBO"].ToString() == dr["StampBO"].ToString() && dttable.Rows[Linha]["StampBi"].ToString() == dr["StampBi"].ToString() &&
                                 dttable.Rows[Linha]["Ref"].ToString() == dr["Ref"].ToString() && dttable.Rows[Linha]["Lot"].ToString() == dr["Lot"].ToString() && dttable.Rows[Linha]["Warehouse"].ToString() == dr["Warehouse"].ToString() &&
                                 dttable.Rows[Linha]["WarehouseOut"].ToString() == dr["WarehouseOut"].ToString() && dttable.Rows[Linha]["Serial"].ToString() == dr["Serial"].ToString() &&
-                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString())
+                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString() &&
+                                dttable.Rows[Linha]["Validade"].ToString() == dr["Validade"].ToString())
                             {
                                 LinhasDel--;
                                 pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
@@ -330,7 +331,8 @@ namespace Sendys
                             if (dttable.Rows[Linha]["StampBO"].ToString() == dr["StampBO"].ToString() && dttable.Rows[Linha]["StampBi"].ToString() == dr["StampBi"].ToString() &&
                                 dttable.Rows[Linha]["Ref"].ToString() == dr["Ref"].ToString() && dttable.Rows[Linha]["Lot"].ToString() == dr["Lot"].ToString() && dttable.Rows[Linha]["Warehouse"].ToString() == dr["Warehouse"].ToString() &&
                                 dttable.Rows[Linha]["WarehouseOut"].ToString() == dr["WarehouseOut"].ToString() && dttable.Rows[Linha]["Serial"].ToString() == dr["Serial"].ToString() &&
-                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString())
+                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString() &&
+                                dttable.Rows[Linha]["Validade"].ToString() == dr["Validade"].ToString())
                             {
                                 LinhasDel--;
                                 dblAcumulado += dblQty;
@@ -616,7 +618,8 @@ namespace Sendys
                             if (dttable.Rows[Linha]["StampBO"].ToString() == dr["StampBO"].ToString() && dttable.Rows[Linha]["StampBi"].ToString() == dr["StampBi"].ToString() &&
                                 dttable.Rows[Linha]["Ref"].ToString() == dr["Ref"].ToString() && dttable.Rows[Linha]["Lot"].ToString() == dr["Lot"].ToString() && dttable.Rows[Linha]["Warehouse"].ToString() == dr["Warehouse"].ToString() &&
                                 dttable.Rows[Linha]["WarehouseOut"].ToString() == dr["WarehouseOut"].ToString() && dttable.Rows[Linha]["Serial"].ToString() == dr["Serial"].ToString() &&
-                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString())
+                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString() &&
+                                dttable.Rows[Linha]["Validade"].ToString() == dr["Validade"].ToString())
                             {
                                 LinhasDel--;
                                 pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
@@ -673,7 +676,8 @@ namespace Sendys
                             if (dttable.Rows[Linha]["StampBO"].ToString() == dr["StampBO"].ToString() && dttable.Rows[Linha]["StampBi"].ToString() == dr["StampBi"].ToString() &&
                                 dttable.Rows[Linha]["Ref"].ToString() == dr["Ref"].ToString() && dttable.Rows[Linha]["Lot"].ToString() == dr["Lot"].ToString() && dttable.Rows[Linha]["Warehouse"].ToString() == dr["Warehouse"].ToString() &&
                                 dttable.Rows[Linha]["WarehouseOut"].ToString() == dr["WarehouseOut"].ToString() && dttable.Rows[Linha]["Serial"].ToString() == dr["Serial"].ToString() &&
-                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString())
+                                dttable.Rows[Linha]["QtyUM"].ToString() == dr["QtyUM"].ToString() && dttable.Rows[Linha]["Qty2UM"].ToString() == dr["Qty2UM"].ToString() &&
+                                dttable.Rows[Linha]["Validade"].ToString() == dr["Validade"].ToString())
                             {
                                 LinhasDel--;
                                 dblAcumulado += dblQty;
@@ -1456,7 +1460,7 @@ namespace Sendys
             if (bCommit)
             {
                 if (KappsUtils.cAppUtils.sDocTipo.ToUpper() == "DCO")
-                    query = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(StampDocGer) + "', Status = 'F', Integrada = 'S' WHERE StampBo = '" + SqlText(sChave) + "' AND Status = 'A'";
+                    query = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(StampDocGer) + "', Status = 'F', Integrada = 'S' WHERE StampBo IN(" + KappsUtils.cAppUtils.sInternalStamp + ") AND Status = 'A'";
                 else
                     query = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(StampDocGer) + "', Status = 'F', Integrada = 'S' WHERE InternalStampDoc = '" + SqlText(KappsUtils.cAppUtils.sInternalStamp) + "' AND Status = 'A'";
             }

@@ -1,5 +1,6 @@
 using KappsUtils;
 using System;
+using System.Linq;
 using System.Xml;
 using Xunit;
 
@@ -13,16 +14,19 @@ namespace Sendys.Tests
             Linha("D1", "BI1", "A1", "L1", "20271231", "A1", "", 2);
             Linha("D1", "BI1", "A1", "L1", "20271231", "A1", "", 3);
             Linha("D1", "BI2", "B2", "", "", "A1", "", 1);
+            Linha("D1", "BI1", "A1", "L1", "20281231", "A1", "", 4);
+            Linha("D1", "BI1", "A1", "L1", "20291231", "A1", "", 1);
             string sDocGerado, sMsg;
 
             Assert.True(Integra("FA", "D1", out sDocGerado, out sMsg), sMsg);
 
             XmlElement[] linhas = LinhasEnviadas();
-            Assert.Equal(2, linhas.Length);
+            Assert.Equal(4, linhas.Length);
             Assert.Equal(new[] { "A1", "5", "2.5", "2027-12-31T00:00:00" }, new[] { linhas[0]["CodProd"].InnerText, linhas[0]["Quantidade"].InnerText, linhas[0]["Preco"].InnerText, linhas[0]["DataValidade"].InnerText });
-            Assert.Equal(new[] { "B2", "1", "0", "" }, new[] { linhas[1]["CodProd"].InnerText, linhas[1]["Quantidade"].InnerText, linhas[1]["Preco"].InnerText, linhas[1]["DataValidade"].InnerText });
+            Assert.Equal(new[] { "4 2028-12-31T00:00:00", "1 2029-12-31T00:00:00" }, linhas.Skip(1).Take(2).Select(l => l["Quantidade"].InnerText + " " + l["DataValidade"].InnerText));
+            Assert.Equal(new[] { "B2", "1", "0", "" }, new[] { linhas[3]["CodProd"].InnerText, linhas[3]["Quantidade"].InnerText, linhas[3]["Preco"].InnerText, linhas[3]["DataValidade"].InnerText });
             Assert.Matches(@"^FA 1/\d+$", sDocGerado);
-            Assert.Equal("FS " + sDocGerado + ";FS " + sDocGerado + ";FS " + sDocGerado, Estado("D1"));
+            Assert.Equal(string.Join(";", Enumerable.Repeat("FS " + sDocGerado, 5)), Estado("D1"));
             Assert.Equal("1", Consulta("SELECT TU1F01 FROM u_KApps_TU1 WHERE TU1KU1 = 'FA' AND TU1KU2 = '1'").Rows[0][0]);
         }
 
@@ -30,12 +34,15 @@ namespace Sendys.Tests
         public void DocCompras_IntegraDoFornecedor()
         {
             Linha("D2", "BI1", "A1", "L1", "20271231", "A1", "", 4);
+            Linha("D2", "BI1", "A1", "L1", "20281231", "A1", "", 1);
+            Linha("D2", "BI1", "A1", "L1", "20291231", "A1", "", 2);
             string sDocGerado, sMsg;
 
             Assert.True(Integra("VFA", "D2", out sDocGerado, out sMsg), sMsg);
 
             Assert.Equal("E001", LinhasEnviadas()[0].OwnerDocument.GetElementsByTagName("CodEntidade")[0].InnerText);
-            Assert.Equal("FS VFA 1/1", Estado("D2"));
+            Assert.Equal(new[] { "4", "1", "2" }, LinhasEnviadas().Select(l => l["Quantidade"].InnerText));
+            Assert.Equal("FS VFA 1/1;FS VFA 1/1;FS VFA 1/1", Estado("D2"));
         }
 
         [Fact]
@@ -107,7 +114,7 @@ namespace Sendys.Tests
             Assert.True(Integra("FA", "'BOG1','BOG2'", out sDocGerado, out sMsg), sMsg);
 
             Assert.All(LinhasEnviadas(), l => Assert.NotNull(l["DocOrigem"]));
-            Assert.Equal("S " + sDocGerado, Assert.Single(Consulta("SELECT DISTINCT Integrada || ' ' || StampDocGer FROM u_KApps_DossierLin").Select())[0]);
+            Assert.Equal("FS " + sDocGerado, Assert.Single(Consulta("SELECT DISTINCT Status || Integrada || ' ' || StampDocGer FROM u_KApps_DossierLin").Select())[0]);
 
             string sPrimeiro = sDocGerado;
             Linha("G3", "BI3", "C3", "L1", "", "A1", "", 1);
