@@ -40,8 +40,9 @@ namespace Sendys.Tests
 
             Assert.True(Integra("VFA", "D2", out sDocGerado, out sMsg), sMsg);
 
-            Assert.Equal("E001", LinhasEnviadas()[0].OwnerDocument.GetElementsByTagName("CodEntidade")[0].InnerText);
-            Assert.Equal(new[] { "4", "1", "2" }, LinhasEnviadas().Select(l => l["Quantidade"].InnerText));
+            XmlElement[] linhas = LinhasEnviadas();
+            Assert.Equal("E001", linhas[0].OwnerDocument.GetElementsByTagName("CodEntidade")[0].InnerText);
+            Assert.Equal(new[] { "4", "1", "2" }, linhas.Select(l => l["Quantidade"].InnerText));
             Assert.Equal("FS VFA 1/1;FS VFA 1/1;FS VFA 1/1", Estado("D2"));
         }
 
