@@ -138,7 +138,7 @@ namespace Sendys
                 if (dttable.Rows[0]["ExternalDocNum"].ToString() != "")
                     sMigracaoStampBi = dttable.Rows[0]["ExternalDocNum"].ToString();
 
-                GetParameteres(RequestVendas);
+                GetParameters(RequestVendas);
 
                 //header
                 string sXML = "<AddDocVenda xmlns=\"http://www.sendys.pt/Sendys.GC.WebServices/Documento\">";
@@ -265,7 +265,7 @@ namespace Sendys
                                 dttable.Rows[Linha]["Validade"].ToString() == dr["Validade"].ToString())
                             {
                                 LinhasDel--;
-                                pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                                pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                                 if (sMsg != "")
                                     throw new Exception("Vendas, erro atualizar linhas: " + sMsg);
                                 sMigracaoStampBo = dr["StampBO"].ToString();
@@ -290,7 +290,7 @@ namespace Sendys
                             dblAcumulado = 0.00;
                             dblAcumulado2 = 0.00;
 
-                            pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                            pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                             if (sMsg != "")
                                 throw new Exception("Vendas, erro atualizar linhas: " + sMsg);
 
@@ -315,7 +315,7 @@ namespace Sendys
                             dblAcumulado = 0.00;
                             dblAcumulado2 = 0.00;
 
-                            pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                            pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                             if (sMsg != "")
                                 throw new Exception("Vendas, erro atualizar linhas: " + sMsg);
 
@@ -337,7 +337,7 @@ namespace Sendys
                                 LinhasDel--;
                                 dblAcumulado += dblQty;
                                 dblAcumulado2 += dblQty2;
-                                pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                                pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                                 if (sMsg != "")
                                     throw new Exception("Vendas, erro atualizar linhas: " + sMsg);
                                 sMigracaoStampBo = dr["StampBO"].ToString();
@@ -372,7 +372,7 @@ namespace Sendys
                         dblAcumulado = 0.00;
                         dblAcumulado2 = 0.00;
 
-                        pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                        pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                         if (sMsg != "")
                             throw new Exception("Vendas, erro atualizar linhas: " + sMsg);
                         sMigracaoStampBo = dr["StampBO"].ToString();
@@ -397,7 +397,7 @@ namespace Sendys
                             sqlwhere = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(strval) + "' WHERE InternalStampDoc = '" + SqlText(KappsUtils.cAppUtils.sInternalStamp) + "'";
                         cDatabase.ERP_RunQryNoResult(sqlwhere, out sMsg);
 
-                        pAtulizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
+                        pAtualizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
                     }
                 }
                 else
@@ -410,7 +410,7 @@ namespace Sendys
             catch (Exception ex)
             {
                 strval = "";
-                pAtulizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
+                pAtualizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
                 sMsg = ex.Message;
             }
             return sMsg == "";
@@ -495,7 +495,7 @@ namespace Sendys
                 if (dttable.Rows[0]["ExternalDocNum"].ToString() != "")
                     sMigracaoStampBi = dttable.Rows[0]["ExternalDocNum"].ToString();
 
-                GetParameteres(RequestCompras);
+                GetParameters(RequestCompras);
 
                 //header
                 string sXML = "<AddDocCompra xmlns=\"http://www.sendys.pt/Sendys.GC.WebServices/Documento\" > ";
@@ -622,7 +622,7 @@ namespace Sendys
                                 dttable.Rows[Linha]["Validade"].ToString() == dr["Validade"].ToString())
                             {
                                 LinhasDel--;
-                                pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                                pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                                 if (sMsg != "")
                                     throw new Exception("Erro processamento das linhas nas compras 4: " + sMsg);
                                 sMigracaoStampBo = dr["StampBO"].ToString();
@@ -641,7 +641,7 @@ namespace Sendys
                             dblAcumulado = 0.00;
                             dblAcumulado2 = 0.00;
 
-                            pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                            pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                             if (sMsg != "")
                                 throw new Exception("Erro processamento das linhas nas compras 6: " + sMsg);
                             sMigracaoStampBo = dr["StampBO"].ToString();
@@ -661,7 +661,7 @@ namespace Sendys
                             dblAcumulado = 0.00;
                             dblAcumulado2 = 0.00;
 
-                            pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                            pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                             if (sMsg != "")
                                 throw new Exception("Erro processamento das linhas nas compras 8: " + sMsg);
                             sMigracaoStampBo = dr["StampBO"].ToString();
@@ -682,7 +682,7 @@ namespace Sendys
                                 LinhasDel--;
                                 dblAcumulado += dblQty;
                                 dblAcumulado2 += dblQty2;
-                                pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                                pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                                 if (sMsg != "")
                                     throw new Exception("Erro processamento das linhas nas compras 9: " + sMsg);
                                 sMigracaoStampBo = dr["StampBO"].ToString();
@@ -713,7 +713,7 @@ namespace Sendys
                         dblAcumulado = 0.00;
                         dblAcumulado2 = 0.00;
 
-                        pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
+                        pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, bDoDocumento, out sMsg);
                         if (sMsg != "")
                             throw new Exception("Erro processamento das linhas nas compras 2: " + sMsg);
                         sMigracaoStampBo = dr["StampBO"].ToString();
@@ -740,7 +740,7 @@ namespace Sendys
                             sqlwhere = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(strval) + "' WHERE InternalStampDoc = '" + SqlText(KappsUtils.cAppUtils.sInternalStamp) + "'";
                         cDatabase.ERP_RunQryNoResult(sqlwhere, out sMsg);
 
-                        pAtulizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
+                        pAtualizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
                     }
                 }
                 else
@@ -754,7 +754,7 @@ namespace Sendys
             {
                 sMsg = ex.Message;
                 strval = "";
-                pAtulizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
+                pAtualizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
             }
             return sMsg == "";
         }
@@ -771,7 +771,7 @@ namespace Sendys
                 if (dtCab == null || dtCab.Rows.Count <= 0)
                     throw new Exception("Documento sem cabeçalho.");
 
-                GetParameteres(RequestInv);
+                GetParameters(RequestInv);
 
                 //header
                 string sXML = "<AddInventario xmlns=\"http://www.sendys.pt/Sendys.GC.WebServices/Inventario\" > ";
@@ -864,7 +864,7 @@ namespace Sendys
                 if (dttable.Rows[0]["ExternalDocNum"].ToString() != "")
                     sMigracaoStampBi = dttable.Rows[0]["ExternalDocNum"].ToString();
 
-                GetParameteres(RequestEntStock);
+                GetParameters(RequestEntStock);
 
                 //header
                 string sXML = "<AddDocSTK xmlns=\"http://www.sendys.pt/Sendys.GC.WebServices/Documento\" > ";
@@ -957,7 +957,7 @@ namespace Sendys
                     sXML += "<DataValidade>" + Validade + "</DataValidade>";
                     sXML += "</Linhas>";
 
-                    pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, out sMsg);
+                    pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, out sMsg);
                     if (sMsg != "")
                         throw new Exception("Erro processamento das linhas nas Entradas de Stock: " + sMsg);
                     sMigracaoStampBo = dr["StampBO"].ToString();
@@ -981,7 +981,7 @@ namespace Sendys
                             sqlwhere = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(strval) + "' WHERE InternalStampDoc = '" + SqlText(KappsUtils.cAppUtils.sInternalStamp) + "'";
                         cDatabase.ERP_RunQryNoResult(sqlwhere, out sMsg);
 
-                        pAtulizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
+                        pAtualizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
                     }
                 }
                 else
@@ -995,7 +995,7 @@ namespace Sendys
             {
                 sMsg = ex.Message;
                 strval = "";
-                pAtulizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
+                pAtualizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
             }
             return sMsg == "";
         }
@@ -1019,7 +1019,7 @@ namespace Sendys
                 if (dttable.Rows[0]["ExternalDocNum"].ToString() != "")
                     sMigracaoStampBi = dttable.Rows[0]["ExternalDocNum"].ToString();
 
-                GetParameteres(RequestTransf);
+                GetParameters(RequestTransf);
 
                 //header
                 string sXML = "<AddDocSTKT xmlns=\"http://www.sendys.pt/Sendys.GC.WebServices/Documento\" > ";
@@ -1115,7 +1115,7 @@ namespace Sendys
                     sXML += "<DataValidade>" + Validade + "</DataValidade>";
                     sXML += "</Linhas>";
 
-                    pAtulizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, out sMsg);
+                    pAtualizaLinha(false, false, dr["StampBO"].ToString(), dr["StampBi"].ToString(), dr["StampLin"].ToString(), sEntity, out sMsg);
                     if (sMsg != "")
                         throw new Exception("Erro processamento das linhas nas Transferencias de Stock: " + sMsg);
                     sMigracaoStampBo = dr["StampBO"].ToString();
@@ -1139,7 +1139,7 @@ namespace Sendys
                             sqlwhere = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(strval) + "' WHERE InternalStampDoc = '" + SqlText(KappsUtils.cAppUtils.sInternalStamp) + "'";
                         cDatabase.ERP_RunQryNoResult(sqlwhere, out sMsg);
 
-                        pAtulizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
+                        pAtualizaLinha(false, true, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out sMsg);
                     }
                 }
                 else
@@ -1153,7 +1153,7 @@ namespace Sendys
             {
                 sMsg = ex.Message;
                 strval = "";
-                pAtulizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
+                pAtualizaLinha(true, false, sMigracaoStampBo, sMigracaoStampBi, sMigracaoStampLin, strval, out strerro);
             }
             return sMsg == "";
         }
@@ -1405,7 +1405,7 @@ namespace Sendys
             return Req;
         }
 
-        private static void GetParameteres(int iTypeRequest)
+        private static void GetParameters(int iTypeRequest)
         {
             gerServer = KappsUtils.cAppUtils.SERVIDOR;
             gerDatabase = KappsUtils.cAppUtils.BD;
@@ -1444,12 +1444,12 @@ namespace Sendys
         }
         #endregion
         #region "ATUALIZA LINHA ORIGINAL"
-        private static void pAtulizaLinha(bool bRoolback, bool bCommit, string sChave, string StampBi, string StampLin, string StampDocGer, out string sMSG)
+        private static void pAtualizaLinha(bool bRollback, bool bCommit, string sChave, string StampBi, string StampLin, string StampDocGer, out string sMSG)
         {
-            pAtulizaLinha(bRoolback, bCommit, sChave, StampBi, StampLin, StampDocGer, false, out sMSG);
+            pAtualizaLinha(bRollback, bCommit, sChave, StampBi, StampLin, StampDocGer, false, out sMSG);
         }
 
-        private static void pAtulizaLinha(bool bRoolback, bool bCommit, string sChave, string StampBi, string StampLin, string StampDocGer, bool bnew, out string sMSG)
+        private static void pAtualizaLinha(bool bRollback, bool bCommit, string sChave, string StampBi, string StampLin, string StampDocGer, bool bnew, out string sMSG)
         {
             string query = "", sTimeStamp, sTimeStampString;
             sMSG = "";
@@ -1464,7 +1464,7 @@ namespace Sendys
                 else
                     query = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + SqlText(StampDocGer) + "', Status = 'F', Integrada = 'S' WHERE InternalStampDoc = '" + SqlText(KappsUtils.cAppUtils.sInternalStamp) + "' AND Status = 'A'";
             }
-            else if (bRoolback)
+            else if (bRollback)
             {
                 if (KappsUtils.cAppUtils.sDocTipo.ToUpper() == "DCO")
                     query = "UPDATE u_KApps_DossierLin SET StampDocGer = '', Status = 'A', Integrada = 'N', DataIntegracao = '', HoraIntegracao = '' WHERE StampBo = '" + SqlText(sChave) + "' AND Status <> 'X'";
