@@ -1047,7 +1047,7 @@ namespace Sendys
                 sXML += "<Obs1></Obs1>";
                 sXML += "<Obs2></Obs2>";
                 sXML += "<Obs3></Obs3>";
-                if(dttable.Rows[0]["WarehouseOut"].ToString() == null || dttable.Rows[0]["WarehouseOut"].ToString() == "")
+                if(dttable.Rows[0]["WarehouseOut"].ToString() == "")
                     throw new Exception("O armazém de saída não está definido!");
                 sXML += "<CodArmDestino>" + dttable.Rows[0]["WarehouseOut"].ToString() + "</CodArmDestino>"; 
                 foreach (DataRow dr in dttable.Rows)
@@ -1169,7 +1169,7 @@ namespace Sendys
             sSeccao = "";
             sNumDoc = "";
             sMsgErro = "Erro a preparar web request (1)";
-            System.Net.HttpWebRequest request = CreateSOAPWebRequest(iTypeRequest);
+            HttpWebRequest request = CreateSOAPWebRequest(iTypeRequest);
             KappsUtils.cAppUtils.AddLog("xml", "CreateSOAPWebRequest", 6, out sMsgErroRet, true);
             XmlDocument SOAPReqBody = new XmlDocument();
             string sSoapEnvelope = "<?xml version=\"1.0\" encoding=\"utf-16\"?>";
@@ -1263,7 +1263,7 @@ namespace Sendys
             KappsUtils.cAppUtils.AddLog("xml", "1", 6, out sMsgErroRet, true);
             SOAPReqBody.Save(s1Filepath);
             KappsUtils.cAppUtils.AddLog("xml", "2", 6, out sMsgErroRet, true);
-            byte[] byteArray = Encoding.UTF8.GetBytes(sSoapEnvelope.ToString());
+            byte[] byteArray = Encoding.UTF8.GetBytes(sSoapEnvelope);
 
             request.AllowAutoRedirect = false;
             request.AllowWriteStreamBuffering = false;
